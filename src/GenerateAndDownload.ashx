@@ -1,0 +1,1 @@
+<%@ WebHandler Language="C#" CodeBehind="GenerateAndDownload.ashx.cs" Class="GenerateAndDownload.GenerateAndDownload" %>
