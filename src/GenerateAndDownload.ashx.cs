@@ -26,6 +26,7 @@ namespace GenerateAndDownload
 
         public void ProcessRequest(HttpContext context)
         {
+            HttpClient webClient = null;
             try
             {
                 var config = ServiceLocator.Current.GetInstance<IConfigurationRoot>();
@@ -34,7 +35,6 @@ namespace GenerateAndDownload
                 string servicePassword = config["generateanddownload:servicepassword"];
 
                 // Create an authenticated client for the web service.
-                HttpClient webClient = null;
                 webClient = Task.Run(async () => await GetAuthenticatedClient(serviceUrl, serviceUser, servicePassword))
                     .GetAwaiter().GetResult();
 
@@ -42,6 +42,8 @@ namespace GenerateAndDownload
                 Dictionary<string, string> labels = new Dictionary<string, string>();
                 foreach (var l in context.Request.QueryString.AllKeys)
                 {
+                    if (l == null)
+                        continue;
                     if (l.Equals("id"))
                     {
                         projectGuid = context.Request.QueryString[l];
@@ -69,12 +71,18 @@ namespace GenerateAndDownload
                 context.Response.Close();
                 context.Response.End();
             }
-            catch (Exception e)
+            catch (Exception e) when (!(e is System.Threading.ThreadAbortException))
             {
+                Console.Error.WriteLine(e);
                 context.Response.Clear();
+                context.Response.StatusCode = 500;
                 context.Response.Flush();
                 context.Response.Close();
                 context.Response.End();
+            }
+            finally
+            {
+                webClient?.Dispose();
             }
         }
 
