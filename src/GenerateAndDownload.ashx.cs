@@ -55,8 +55,7 @@ namespace GenerateAndDownload
                     }
                 }
 
-                GeneratedResponse generatedFile = null;
-                generatedFile = Task.Run(async () => await GenerateWithAnswerLabels(webClient, projectGuid, labels))
+                GeneratedResponse generatedFile = Task.Run(async () => await GenerateWithAnswerLabels(webClient, projectGuid, labels))
                     .GetAwaiter().GetResult();
 
                 context.Response.Clear();
