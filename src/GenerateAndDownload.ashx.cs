@@ -93,14 +93,14 @@ namespace GenerateAndDownload
         /// <returns>stream over the downloaded bytes</returns>
         private Stream GetStreamFromUrl(string url, AuthenticationHeaderValue authHead)
         {
-            byte[] imageData = null;
+            byte[] fileData = null;
             using (WebClient wc = new WebClient())
             {
                 wc.Headers.Add("Authorization", authHead.ToString());
-                imageData = wc.DownloadData(url);
+                fileData = wc.DownloadData(url);
             }
 
-            return new MemoryStream(imageData);
+            return new MemoryStream(fileData);
         }
 
         /// <summary>
